@@ -84,8 +84,8 @@ internal static class Air
                 watcher.Hear(peer.Address);
                 break;
             case ["notify", var address, .. var value]:
-                var device = Connected(address);
-                device?.Subscribed?.Notify(Convert.FromBase64String(value.Length > 0 ? value[0] : ""));
+                Connected(address)?.Subscribed?.Notify(
+                    Convert.FromBase64String(value.Length > 0 ? value[0] : ""));
                 break;
             case ["mtu", var address, var size]:
                 Connected(address)?.Session.Resize(ushort.Parse(size));
