@@ -90,10 +90,6 @@ public sealed class BluetoothLEDevice : IDisposable
 
     internal void Drop()
     {
-        if (ConnectionStatus == BluetoothConnectionStatus.Disconnected)
-        {
-            return;
-        }
         ConnectionStatus = BluetoothConnectionStatus.Disconnected;
         ConnectionStatusChanged?.Invoke(this, null!);
     }
