@@ -10,8 +10,8 @@ using Windows.Storage.Streams;
 namespace EvreLia.Ble.WinRt;
 
 /// <summary>
-/// Owns one open connection; DisposeAsync unhooks the Program handlers before releasing the service
-/// and device so no event reaches a disposed link.
+/// Owns one open connection; DisposeAsync unhooks the Program handlers before releasing the
+/// session, service and device so no event reaches a disposed link.
 /// </summary>
 internal sealed class Link(
     string id,
@@ -48,6 +48,7 @@ internal sealed class Link(
         Device.ConnectionStatusChanged -= Program.OnConnectionStatusChanged;
         Session.MaxPduSizeChanged -= Program.OnMaxPduSizeChanged;
         Writes.Dispose();
+        Session.Dispose();
         Service.Dispose();
         Device.Dispose();
         return ValueTask.CompletedTask;

@@ -115,9 +115,11 @@ internal static class Program
         {
             return;
         }
+        BluetoothLEDevice? device = null;
+        GattDeviceService? service = null;
         try
         {
-            var device = await BluetoothLEDevice.FromBluetoothAddressAsync(args.BluetoothAddress);
+            device = await BluetoothLEDevice.FromBluetoothAddressAsync(args.BluetoothAddress);
             if (device is null)
             {
                 return;
@@ -130,7 +132,7 @@ internal static class Program
                 device.Dispose();
                 return;
             }
-            var service = services.Services[0];
+            service = services.Services[0];
             var inbox = await service.GetCharacteristicsForUuidAsync(InboxUuid, BluetoothCacheMode.Uncached);
             var outbox = await service.GetCharacteristicsForUuidAsync(OutboxUuid, BluetoothCacheMode.Uncached);
             if (
@@ -178,7 +180,10 @@ internal static class Program
         }
         catch
         {
-            // Malformed or out-of-range signals never affect the core.
+            // Malformed or out-of-range signals never affect the core; handles opened before a
+            // call threw are released here, so they do not pile up over repeated attempts.
+            service?.Dispose();
+            device?.Dispose();
         }
         finally
         {

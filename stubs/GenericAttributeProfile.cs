@@ -130,7 +130,7 @@ public sealed class GattWriteResult
     public GattCommunicationStatus Status { get; }
 }
 
-public sealed class GattSession
+public sealed class GattSession : IDisposable
 {
     internal GattSession(ushort maxPduSize)
     {
@@ -145,5 +145,10 @@ public sealed class GattSession
     {
         MaxPduSize = maxPduSize;
         MaxPduSizeChanged?.Invoke(this, null!);
+    }
+
+    public void Dispose()
+    {
+        // Nothing to release: the session lives only in this process.
     }
 }
