@@ -36,11 +36,11 @@ internal sealed class Link(
     /// MaxPduSize is held between 23 and 517 bytes, so a reported 10 becomes 23 and 600 becomes
     /// 517.
     /// </summary>
-    internal int Mtu => Math.Clamp((int)Session.MaxPduSize, 23, 517);
+    internal int Mtu => Math.Clamp((int)Session.MaxPduSize, Program.MinimumAttMtu, Program.MaximumAttMtu);
     /// <summary>
     /// Three bytes of each PDU go to the ATT write header, so a 23-byte MTU leaves 20 bytes.
     /// </summary>
-    internal int MaximumWriteBytes => Mtu - 3;
+    internal int MaximumWriteBytes => Mtu - Program.AttWriteOverhead;
 
     public ValueTask DisposeAsync()
     {
