@@ -247,8 +247,7 @@ internal static class Program
         {
             return;
         }
-        byte[] frame;
-        CryptographicBuffer.CopyToByteArray(args.CharacteristicValue, out frame);
+        CryptographicBuffer.CopyToByteArray(args.CharacteristicValue, out byte[] frame);
         // Empty frames and frames over 16384 bytes are dropped without reporting anything.
         if (frame.Length < 1 || frame.Length > 16384)
         {
