@@ -427,27 +427,27 @@ internal static class Program
         }
         try
         {
-        if (watcher is not null)
-        {
-            watcher.Received -= OnAdvertisement;
-            watcher.Stopped -= OnWatcherStopped;
-            var status = watcher.Status;
-            // Stop is called only in states where the watcher may still be running.
-            if (status is BluetoothLEAdvertisementWatcherStatus.Created or
-                BluetoothLEAdvertisementWatcherStatus.Started)
+            if (watcher is not null)
             {
-                watcher.Stop();
+                watcher.Received -= OnAdvertisement;
+                watcher.Stopped -= OnWatcherStopped;
+                var status = watcher.Status;
+                // Stop is called only in states where the watcher may still be running.
+                if (status is BluetoothLEAdvertisementWatcherStatus.Created or
+                    BluetoothLEAdvertisementWatcherStatus.Started)
+                {
+                    watcher.Stop();
+                }
             }
-        }
-        // Iterates over a snapshot so removal during the loop is permitted; TryRemove skips links
-        // already taken by a disconnect handler.
-        foreach (var pair in Links.ToArray())
-        {
-            if (Links.TryRemove(pair.Key, out var link))
+            // Iterates over a snapshot so removal during the loop is permitted; TryRemove skips
+            // links already taken by a disconnect handler.
+            foreach (var pair in Links.ToArray())
             {
-                await link.DisposeAsync();
+                if (Links.TryRemove(pair.Key, out var link))
+                {
+                    await link.DisposeAsync();
+                }
             }
-        }
         }
         finally
         {
