@@ -421,19 +421,15 @@ internal static class Program
     {
         // Stop may also be reached without a stop command, so the flag is set here to turn away
         // late advertisements and watcher stop events.
-        if (!stopping)
-        {
-            stopping = true;
-        }
+        stopping = true;
         try
         {
             if (watcher is not null)
             {
                 watcher.Received -= OnAdvertisement;
                 watcher.Stopped -= OnWatcherStopped;
-                var status = watcher.Status;
                 // Stop is called only in states where the watcher may still be running.
-                if (status is BluetoothLEAdvertisementWatcherStatus.Created or
+                if (watcher.Status is BluetoothLEAdvertisementWatcherStatus.Created or
                     BluetoothLEAdvertisementWatcherStatus.Started)
                 {
                     watcher.Stop();
